@@ -2,12 +2,11 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ST = Dratarel.Transport;
 
 namespace Dratarel.SNav;
 
 /// Small helpers over System.Text.Json's mutable DOM.
-internal static class Json
+internal static partial class Json
 {
     /// <summary>
     /// Returns a string whether the value holds it as a parsed element or as a directly stored
@@ -17,29 +16,6 @@ internal static class Json
         n is JsonValue v && v.TryGetValue<JsonElement>(out var e) && e.ValueKind == JsonValueKind.String
             ? e.GetString()
             : (n as JsonValue)?.TryGetValue<string>(out var s) == true ? s : null;
-
-    public static bool? B(JsonNode? n)
-    {
-        if (n is not JsonValue v) return null;
-        if (v.TryGetValue<bool>(out var b)) return b;
-        if (v.TryGetValue<JsonElement>(out var e))
-            return e.ValueKind switch { JsonValueKind.True => true, JsonValueKind.False => false, _ => null };
-        return null;
-    }
-
-    /// <summary>
-    /// Order matters: double first, then long, so both parsed and directly stored numbers come
-    /// back; anything else, such as a string, gives null.
-    /// </summary>
-    public static double? D(JsonNode? n)
-    {
-        if (n is not JsonValue v) return null;
-        if (v.TryGetValue<double>(out var d)) return d;
-        if (v.TryGetValue<long>(out var l)) return l;
-        if (v.TryGetValue<JsonElement>(out var e) && e.ValueKind == JsonValueKind.Number)
-            return e.GetDouble();
-        return null;
-    }
 
     public static long? L(JsonNode? n)
     {
@@ -62,6 +38,11 @@ internal static class Json
     }
 
     public static JsonObject? Obj(JsonNode? n) => n as JsonObject;
+
+    /// <summary>The member when it is an object, an empty object otherwise.</summary>
+    public static JsonObject ObjectAt(JsonObject o, string key) => o[key] as JsonObject ?? new JsonObject();
+
+    public static JsonNode Parse(string text) => JsonNode.Parse(text)!;
     public static JsonArray? Arr(JsonNode? n) => n as JsonArray;
 
     /// <summary>

@@ -46,4 +46,7 @@ public sealed record NavProbe(IReadOnlyList<NavProbeSample> Samples, JsonArray S
                 .ToArray(),
             (JsonArray)array.DeepClone());
     }
+
+    /// <summary>One probe as a JSON object, <c>{"samples":[…]}</c>.</summary>
+    public string ToJsonItem() => new JsonObject { ["samples"] = SamplesJson.DeepClone() }.ToJsonString();
 }

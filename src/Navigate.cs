@@ -54,4 +54,10 @@ public sealed record NavReport(JsonObject Body)
     /// Reads 0 when time_ms is missing or not a number.
     /// </summary>
     public long TimeMs => Json.L(Body["time_ms"]) ?? 0;
+
+    /// <summary>Whether a stop was left unfinished this run.</summary>
+    public bool Missed => Json.B(Body["missed"]);
+
+    /// <summary>The report's body as it is sent.</summary>
+    public JsonObject ToJson() => (JsonObject)Body.DeepClone();
 }

@@ -252,7 +252,7 @@ public sealed record NavOptions
 /// <summary>
 /// These readers never throw on a wrong kind of node. They fall back to null, 0 or false instead.
 /// </summary>
-internal static class Json
+internal static partial class Json
 {
     /// <summary>
     /// A missing, non-numeric or non-value node reads as 0, which cannot be told apart from a real
@@ -306,21 +306,6 @@ internal static class Json
 
         return null;
     }
-
-    internal static long? L(JsonNode n)
-    {
-        var v = N(n);
-        // The cast drops any fraction, rounding toward zero: 2.9 reads as 2, and -2.9 reads as -2.
-        // The value has already passed through a double, so longs above 2^53 may come back off by
-        // a little.
-        return v is null ? null : (long)v;
-    }
-
-    /// <summary>
-    /// Only a string value counts. Numbers and booleans give null rather than their text form.
-    /// </summary>
-    internal static string? S(JsonNode n) =>
-        n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 
     /// <summary>
     /// Anything other than a JSON true reads as false, including a missing node or the string

@@ -210,10 +210,10 @@ public sealed class SNavContinuous : IDisposable
         if (!Enabled) return;
         // ToDictionary throws if states holds the same id twice.
         var by = states.ToDictionary(s => s.Id, s => s.State);
-        // The approach card stays only while its stop is listed as Idle or Approaching. It is
+        // The approach card stays only while its stop is listed as Pending or Approaching. It is
         // cleared if the stop is absent from the list.
         if (Approach is not null && (!by.TryGetValue(Approach.Stop.Id, out var state)
-            || state is not NavStopState.Idle and not NavStopState.Approaching))
+            || state is not NavStopState.Pending and not NavStopState.Approaching))
         {
             Approach = null;
         }

@@ -307,6 +307,8 @@ public sealed partial class SNavGuidance : IDisposable
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
+    private void OnChange<T>(object? sender, T e) => Changed?.Invoke(this, EventArgs.Empty);
+
     private void OnFaster(object? sender, NavFasterRoute f)
     {
         // A report of an already taken route clears the offer instead of showing it.

@@ -87,7 +87,7 @@ public static class SNavMapScripts
     /// Set a line layer's direction arrows over the <paramref name="from"/>..<paramref name="to"/>
     /// range; a missing bound is passed as <c>null</c>.
     /// </summary>
-    public static string LineArrow(string layer, double? from, double? to) =>
+    public static string LineArrow(string layer, double? from = null, double? to = null) =>
         Wrap("setLineArrow", $"m.setLineArrow({Str(layer)},{(from is double f ? Num(f) : "null")},{(to is double t ? Num(t) : "null")});");
 
     /// <summary>Set the follow-course tracking with new camera options.</summary>

@@ -57,7 +57,7 @@ public sealed class SNavSheetLayout
     /// </summary>
     public bool Drag(double deltaY, double room, double handle)
     {
-        if (Mode != SNavSheetMode.Auto || room <= handle) return false;
+        if (Mode != SNavSheetMode.Resizable || room <= handle) return false;
         // Dragging down (positive deltaY) shrinks the sheet. With room 800, handle 40 and Fraction
         // 0.5, the height is 400; deltaY 100 gives 300 and Fraction 0.375.
         double height = Math.Clamp(HeightFor(room, handle) - deltaY, handle, room);
