@@ -54,6 +54,23 @@ static class Routes
         return new JsonObject { ["legs"] = legsJson, ["language"] = "en-US" }.ToJsonString();
     }
 
+    /// The answer with its route time set, as a live-traffic answer gives it.
+    public static string Timed(string answer, double timeS)
+    {
+        var o = JsonNode.Parse(answer)!.AsObject();
+        o["time_s"] = timeS;
+        o["traffic"] = new JsonObject { ["used"] = true, ["snapshot"] = "realtime" };
+        return o.ToJsonString();
+    }
+
+    /// The answer with solved alternatives, the first one with a toll road.
+    public static string WithAlternatives(string answer, params string[] alternatives)
+    {
+        var o = JsonNode.Parse(answer)!.AsObject();
+        o["alternatives"] = new JsonArray([.. alternatives.Select((a, i) => { var r = JsonNode.Parse(a)!; r["toll"] = i == 0; return r; })]);
+        return o.ToJsonString();
+    }
+
     /// Fixes every `stepMs` along the points at `speed` m/s, starting at `time`.
     public static IEnumerable<NavFix> Along(IReadOnlyList<LngLat> points, double speed, long time, long stepMs = 1000)
     {
