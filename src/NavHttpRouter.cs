@@ -82,11 +82,10 @@ public abstract class NavHttpRouter : INavRouter, INavFreeDriveRouter, INavProbe
         // navigation app set up without one is the state most of them begin in
         if (url == null) return null;
 
-        // The session is resolved relative to url, so it replaces url's last segment unless url
-        // ends in '/'. The probe item is spliced into the JSON text, so it must be a single valid
-        // JSON value, or Parse throws a JsonException.
+        // The session is appended to url as one more segment. The probe item is spliced into the
+        // JSON text, so it must be a single valid JSON value, or Parse throws a JsonException.
         string answer = await PostAsync(
-            ProbesCarrySession ? new Uri(url, session) : url,
+            ProbesCarrySession ? Resolve(url, session) : url,
             JsonObject.Parse("{\"probes\":[" + probe.ToJsonItem() + "]}")!.AsObject(),
             "probes", cancel).ConfigureAwait(false);
 
