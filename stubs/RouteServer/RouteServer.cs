@@ -176,8 +176,8 @@ public sealed class RouteServer : IDisposable
         }
         maneuvers.Add(new JsonObject
         {
-            ["type"] = 4, ["instruction"] = "You have arrived at your destination.",
-            ["verbal_alert"] = "You will arrive at your destination.", ["verbal_pre"] = "You have arrived at your destination.",
+            ["type"] = 4, ["instruction"] = "Arrive at your destination.",
+            ["verbal_alert"] = "You will arrive at your destination.", ["verbal_pre"] = "Your destination is ahead.",
             ["begin_shape_index"] = shape.Count - 1, ["end_shape_index"] = shape.Count - 1, ["length_m"] = 0, ["time_s"] = 0,
         });
         return new JsonObject
