@@ -179,6 +179,7 @@ impl Engine {
         self.route = Some(r);
         self.leg = 0;
         self.maneuver = None;
+        self.snap = None;
         self.told.clear();
         self.leg_arrived = false;
         self.inside_since = None;
@@ -456,7 +457,7 @@ impl Engine {
         let leg = &r.legs[self.leg];
         let m = leg.maneuver_at(s.along);
         let mut said = vec![];
-        if self.maneuver != Some(m) && leg.maneuvers[m].length_m >= self.f("post_min_m") { said.push((m, 2u8, "verbal_post", "post")); }
+        if self.maneuver != Some(m) && leg.maneuvers.get(m).map_or(false, |x| x.length_m >= self.f("post_min_m")) { said.push((m, 2u8, "verbal_post", "post")); }
         if m + 1 < leg.maneuvers.len() {
             let d = leg.begin_m(m + 1) - s.along;
             if d <= self.f("alert_min_m").max(speed * self.f("alert_seconds")) { said.push((m + 1, 0, "verbal_alert", "alert")); }

@@ -90,6 +90,7 @@ impl Leg {
 
     /// The point `along` metres into the leg.
     pub fn at(&self, along: f64) -> Snap {
+        if self.shape.len() < 2 { return self.snap(self.shape.first().cloned().unwrap_or((0.0, 0.0)), None); }
         let along = along.max(0.0).min(self.len());
         let mut i = 0;
         while i + 2 < self.shape.len() && self.cum[i + 1] < along { i += 1; }
@@ -109,7 +110,7 @@ impl Leg {
     }
 
     pub fn begin_m(&self, m: usize) -> f64 {
-        self.maneuvers.get(m).map_or(self.len(), |x| self.cum[x.begin.min(self.cum.len().saturating_sub(1))])
+        self.maneuvers.get(m).map_or(self.len(), |x| self.cum.get(x.begin).or(self.cum.last()).cloned().unwrap_or(0.0))
     }
 
     pub fn limit_at(&self, seg: usize) -> Option<f64> {
