@@ -361,7 +361,7 @@ impl Engine {
 
     /// Progress, announcements, stops and off-route for one accepted fix.
     fn guide(&mut self, fix: Fix) -> Vec<Value> {
-        let s = match self.route.as_ref() { Some(r) => r.legs[self.leg].snap(fix.p, fix.course), None => return vec![] };
+        let (s, leg) = match self.route.as_ref() { Some(r) => (r.legs[self.leg].snap(fix.p, fix.course), self.leg), None => return vec![] };
         let speed = fix.speed.unwrap_or(0.0);
         let counting = s.off > self.f("off_route_m") || (s.against && speed >= self.f("against_speed"));
         let mut out = vec![];
@@ -387,7 +387,7 @@ impl Engine {
             self.off_count = 0;
             out.extend(self.replan("off_route"));
         }
-        self.snap = Some(s);
+        if leg == self.leg { self.snap = Some(s); }
         out
     }
 
@@ -513,6 +513,7 @@ impl Engine {
             self.leg += 1;
             self.leg_arrived = false;
             self.maneuver = None;
+            self.snap = None;
         }
         if self.stops.iter().all(|s| finished(s.state)) {
             self.state = "arrived";
