@@ -57,7 +57,7 @@ pub struct Engine {
     last_reroute: Option<i64>,
     retry: Option<(i64, String, Option<String>)>,
     avoid: Value,
-    alts: Vec<Value>,
+    alts: Vec<Route>,
     faster: Option<Value>,
     next_traffic: Option<i64>,
     next_report: Option<i64>,
@@ -189,10 +189,9 @@ impl Engine {
 
     fn alternatives_ev(&self) -> Value {
         let main = self.route.as_ref().map_or((0.0, 0.0), |r| (r.time_s(), r.length_m()));
-        let routes: Vec<Value> = self.alts.iter().enumerate().map(|(i, a)| {
-            let r = Route::from_value(a.clone());
-            json!({"index": i, "time_s": r.time_s(), "length_m": r.length_m(), "toll": a["toll"], "highway": a["highway"],
-                "ferry": a["ferry"], "delta_time_s": r.time_s() - main.0, "delta_length_m": r.length_m() - main.1,
+        let routes: Vec<Value> = self.alts.iter().enumerate().map(|(i, r)| {
+            json!({"index": i, "time_s": r.time_s(), "length_m": r.length_m(), "toll": r.v["toll"], "highway": r.v["highway"],
+                "ferry": r.v["ferry"], "delta_time_s": r.time_s() - main.0, "delta_length_m": r.length_m() - main.1,
                 "shape": r.shape().iter().map(|p| json!([p.0, p.1])).collect::<Vec<_>>()})
         }).collect();
         ev("alternatives", json!({"routes": routes}))
@@ -219,7 +218,7 @@ impl Engine {
         self.state = "guiding";
         out.push(state_ev("guiding"));
         if !alts.is_empty() || !self.alts.is_empty() {
-            self.alts = alts;
+            self.alts = alts.into_iter().map(Route::from_value).collect();
             self.next_window = None;
             out.push(self.alternatives_ev());
         }
@@ -267,7 +266,7 @@ impl Engine {
 
     pub fn choose_alternative(&mut self, i: usize) -> Vec<Value> {
         if i >= self.alts.len() { return vec![]; }
-        let chosen = self.alts.remove(i);
+        let chosen = self.alts.remove(i).v;
         vec![self.set_route(chosen), ev("reroute", json!({"reason": "alternative"})), self.alternatives_ev()]
     }
 
@@ -575,7 +574,7 @@ impl Engine {
             if every(&mut next, self.f("alternatives_window_ms")) {
                 if let Some(p) = self.fix.map(|f| f.p) {
                     let (before, m) = (self.alts.len(), self.f("alternatives_window_m"));
-                    self.alts.retain(|a| Route::from_value(a.clone()).shape().iter().any(|q| metres(p, *q) <= m));
+                    self.alts.retain(|a| a.shape().iter().any(|q| metres(p, *q) <= m));
                     if self.alts.len() != before { out.push(self.alternatives_ev()); }
                 }
             }
