@@ -602,7 +602,7 @@ impl Engine {
             if ((time - last) as f64) < gap { return vec![]; }
             if let Some(c) = self.kept_course {
                 let dt = ((time - last) as f64 / 1000.0).min(1.0);
-                self.kept_course = Some((c + yaw_dps * dt).rem_euclid(360.0));
+                self.kept_course = Some((c - yaw_dps * dt).rem_euclid(360.0));
                 self.turned = true;
             }
         }

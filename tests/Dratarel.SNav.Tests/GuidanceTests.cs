@@ -109,6 +109,23 @@ public class GuidanceTests
     }
 
     [Fact]
+    public async Task MotionTurnsTheKeptCourseLeftOrRight()
+    {
+        foreach (var (yawDps, heading) in new[] { (45.0, 0.0), (-45.0, 180.0) })
+        {
+            var router = new NavRecordedRouter(Routes.TwoLegs());
+            using var nav = await Routes.Started(router);
+            var flatPhone = new NavMotionConverter();
+            nav.Update(new NavFix(new LngLat(14.002, 50), 1000, 10, Course: 90));
+            for (var t = 1000; t <= 3000; t += 50)
+                nav.Motion(flatPhone.Convert(t, (0, 0, yawDps), (0, 0, -1)));
+            nav.Update(new NavFix(new LngLat(14.0021, 50), 3000, 10));
+            nav.SkipStop("a");
+            Assert.Equal(heading, (double)router.Requests[1].DratarelBody["heading"]!, 1);
+        }
+    }
+
+    [Fact]
     public async Task EachAnnouncementIsGivenOnce()
     {
         using var nav = await Routes.Started(new NavRecordedRouter(Routes.TwoLegs()));
