@@ -53,6 +53,7 @@ pub struct Engine {
     last_motion: Option<i64>,
     told: HashSet<(usize, usize, u8)>,
     off_count: u32,
+    drifting: bool,
     off_since: i64,
     last_reroute: Option<i64>,
     retry: Option<(i64, String, Option<String>)>,
@@ -90,7 +91,7 @@ impl Engine {
         Some(Engine {
             o, state: "idle", request: json!({}), stops: Vec::new(), session: String::new(), next_id: 0, open: None,
             online: true, route: None, targets: Vec::new(), leg: 0, maneuver: None, snap: None, fix: None,
-            inaccurate: false, kept_course: None, turned: false, last_motion: None, told: HashSet::new(), off_count: 0,
+            inaccurate: false, kept_course: None, turned: false, last_motion: None, told: HashSet::new(), off_count: 0, drifting: false,
             off_since: 0, last_reroute: None, retry: None, avoid: json!([]), alts: Vec::new(), faster: None,
             next_traffic: None, next_report: None, next_window: None, reports: true, speeding_since: None,
             speeding: false, calm: false, still_since: None, inside_since: None, leg_arrived: false, free: json!({}),
@@ -363,6 +364,7 @@ impl Engine {
         let (s, leg) = match self.route.as_ref() { Some(r) => (r.legs[self.leg].snap(fix.p, fix.course), self.leg), None => return vec![] };
         let speed = fix.speed.unwrap_or(0.0);
         let counting = s.off > self.f("off_route_m") || (s.against && speed >= self.f("against_speed"));
+        let new_drift = !std::mem::replace(&mut self.drifting, counting) && counting;
         let mut out = vec![];
         let back = if counting {
             if self.off_count == 0 { self.off_since = fix.time; }
@@ -375,7 +377,7 @@ impl Engine {
         out.push(self.progress(&s, speed, fix.time, false, back.clone()));
         let limit = self.route.as_ref().unwrap().legs[self.leg].limit_at(s.seg);
         out.extend(self.speeding_at(limit, speed, fix.time));
-        if let Some(b) = back { out.push(ev("return_to_route", b)); }
+        if let (Some(b), true) = (back, new_drift) { out.push(ev("return_to_route", b)); }
         if self.state == "guiding" {
             out.extend(self.announce(&s, speed));
             out.extend(self.stops_at(&s, speed, fix.time));

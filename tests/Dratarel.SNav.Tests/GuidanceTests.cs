@@ -66,9 +66,21 @@ public class GuidanceTests
         Assert.Equal([NavState.Rerouting, NavState.Guiding], states);
         Assert.Equal("reroute", router.Requests[1].Purpose);
         Assert.Equal(50.001, (double)router.Requests[1].Request["from"]!["lat"]!);
-        Assert.True(back.Count >= 3);
+        Assert.Single(back);
         Assert.InRange(back[0].DistanceM, 105, 118);
         Assert.InRange(back[0].BearingDeg, 170, 190);
+    }
+
+    [Fact]
+    public async Task ReturnToTheRouteIsSaidOnceADrift()
+    {
+        using var nav = await Routes.Started(new NavRecordedRouter(Routes.TwoLegs()));
+        var speech = new TestSpeech();
+        using var speaker = new SNavSpeaker(nav, speech);
+        var t = 0;
+        foreach (var lat in new[] { 50, 50.001, 50.001, 50.001, 50, 50.001 })
+            Assert.Equal(lat > 50, nav.Update(new NavFix(new LngLat(14.001 + t / 1e7, lat), t += 1000, 5))!.ReturnToRoute is not null);
+        Assert.Equal(["en/en-US: Return to the route", "en/en-US: Return to the route"], speech.Said);
     }
 
     [Theory]
