@@ -293,10 +293,12 @@ impl Engine {
 
     pub fn set_stops(&mut self, text: &str) -> Vec<Value> {
         let given = match serde_json::from_str::<Value>(text) { Ok(Value::Array(a)) => a, _ => return vec![] };
-        self.stops.retain(|s| finished(s.state));
+        let (done, held): (Vec<Stop>, Vec<Stop>) = std::mem::take(&mut self.stops).into_iter().partition(|s| finished(s.state));
+        self.stops = done;
         for v in given {
-            let state = match v["state"].as_str() { Some("approaching") => "approaching", Some("awaiting") => "awaiting", _ => "pending" };
-            self.stops.push(Stop { id: v["id"].as_str().unwrap_or("").to_string(), v, state, left_told: false });
+            let id = v["id"].as_str().unwrap_or("").to_string();
+            let (state, left_told) = held.iter().find(|s| s.id == id).map_or(("pending", false), |s| (s.state, s.left_told));
+            self.stops.push(Stop { id, v, state, left_told });
         }
         vec![]
     }

@@ -201,6 +201,20 @@ public class RunTests
     }
 
     [Fact]
+    public async Task SettingTheStopsLeftKeepsTheStatesOfStopsAlreadyHeld()
+    {
+        using var nav = await Routes.Started(new NavRecordedRouter(Routes.TwoLegs()), new NavOptions { Continuous = true });
+        var approached = new List<string>();
+        nav.Approached += (_, a) => approached.Add(a.Stop.Id);
+        nav.Update(new NavFix(Routes.A, 1000, 0));
+        nav.Update(new NavFix(new LngLat(14.017, 50.005), 2000, 10));
+        nav.SetStopsLeft([.. nav.StopsLeft, Routes.Stop("depot", new LngLat(14.03, 50.005))]);
+        nav.Update(new NavFix(new LngLat(14.018, 50.005), 3000, 10));
+        Assert.Equal([NavStopState.Awaiting, NavStopState.Approaching, NavStopState.Pending], nav.StopStates().Select(s => s.State));
+        Assert.Equal(["a", "b"], approached);
+    }
+
+    [Fact]
     public async Task AContinuousRunWaitsAtEachStopUntilItIsDone()
     {
         var router = new NavRecordedRouter(Routes.TwoLegs());
