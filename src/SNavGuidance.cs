@@ -238,9 +238,9 @@ public sealed partial class SNavGuidance : IDisposable
         {
             if (nav.Progress is not { StopEtasS.Count: > 0 } p)
                 return null;
-            // StopEtasS[0] is taken as seconds to the next arrival and rounded to whole seconds
-            // before adding: 125.6 s adds 126 s.
-            return Texts.Clock(Now().AddSeconds(Math.Round(p.StopEtasS[0])));
+            // The entry of the current leg's stop is the seconds to the next arrival, rounded to
+            // whole seconds before adding: 125.6 s adds 126 s.
+            return Texts.Clock(Now().AddSeconds(Math.Round(p.StopEtasS[Math.Min(p.Leg, p.StopEtasS.Count - 1)])));
         }
     }
 

@@ -233,7 +233,7 @@ public class RunTests
         nav.Update(new NavFix(new LngLat(14.01, 50.0025), 1000, 10));
         Assert.True(hud.ShowApproach);
         Assert.Equal("Approaching Stop 1", hud.ApproachTitle);
-        Assert.Equal("280 m · 2 orders", hud.ApproachDetail);
+        Assert.Equal("280 m · Orders: 2", hud.ApproachDetail);
 
         map.Calls.Clear();
         nav.Update(new NavFix(Routes.A, 2000, 0));

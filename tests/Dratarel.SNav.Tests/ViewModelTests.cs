@@ -50,7 +50,7 @@ public class ViewModelTests
         Assert.StartsWith("12:01", guidance.EtaText);
         Assert.Equal("1 min · 910 m", guidance.LeftText);
         Assert.Equal("Stop 1", guidance.StopText);
-        Assert.Equal("1 stops left", guidance.StopsLeftText);
+        Assert.Equal("Stops left: 1", guidance.StopsLeftText);
         Assert.True(changes > 0);
 
         nav.Update(new NavFix(new LngLat(14.007, 50), 2000, 20, Course: 90));
@@ -67,6 +67,17 @@ public class ViewModelTests
         nav.Drive(Routes.Along([Routes.Corner, Routes.A, Routes.B], 1, 6000, stepMs: 60000));
         Assert.Equal("All stops reached", guidance.Banner);
         Assert.Null(guidance.BannerDistance);
+    }
+
+    [Fact]
+    public async Task EtaIsTheArrivalAtTheStopOfTheCurrentLeg()
+    {
+        using var nav = await Routes.Started(new NavRecordedRouter(Routes.TwoLegs()));
+        using var guidance = new SNavGuidance(nav) { Now = () => new DateTime(2026, 5, 1, 12, 0, 30) };
+        nav.Update(new NavFix(Routes.A, 1000, 0));
+        nav.Update(new NavFix(new LngLat(14.0128, 50.005), 2000, 10));
+        Assert.Equal(1, nav.Progress!.Leg);
+        Assert.StartsWith("12:01", guidance.EtaText);
     }
 
     [Fact]
