@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Dratarel.SNav;
 
 namespace Dratarel.SNav.Tests;
@@ -34,6 +35,19 @@ public class GuidanceTests
             "arrive a", "Alert 1/1 Soon: Arrive", "approach b", "Pre 1/1 Arrive now", "arrive b", "state Arrived"], log);
         Assert.Equal([0, 1], legs.Distinct());
         Assert.All(nav.StopStates(), s => Assert.Equal(NavStopState.Done, s.State));
+    }
+
+    [Fact]
+    public async Task TimeLeftIsTheManeuversOwnTimes()
+    {
+        var answer = JsonNode.Parse(Routes.TwoLegs())!;
+        var maneuvers = answer["legs"]![0]!["maneuvers"]!;
+        maneuvers[0]!["time_s"] = 100;     // Start → Corner: slow
+        maneuvers[1]!["time_s"] = 20;      // Corner → A: fast
+        using var nav = await Routes.Started(new NavRecordedRouter(answer.ToJsonString()));
+        var halfwayToA = nav.Update(new NavFix(new LngLat(14.01, 50.0025), 1000, 10))!;
+        Assert.Equal(10, halfwayToA.LegLeftS, 1);
+        Assert.Equal(10, halfwayToA.StopEtasS[0], 1);
     }
 
     [Fact]
