@@ -400,7 +400,7 @@ impl Engine {
         let m = leg.maneuver_at(s.along);
         let to_next = leg.begin_m(m + 1) - s.along;
         let leg_left = (leg.len() - s.along).max(0.0);
-        let leg_left_s = leg.time_left(s.along);
+        let leg_left_s = leg.time_left(m, s.along);
         let (mut run_m, mut run_s, mut etas) = (leg_left, leg_left_s, vec![]);
         for (i, l) in r.legs.iter().enumerate() {
             if i > self.leg { run_m += l.len(); run_s += l.time_s; }

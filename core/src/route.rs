@@ -109,14 +109,13 @@ impl Leg {
         m
     }
 
-    /// Seconds left from `along`: the rest of the maneuver being driven by the share of its length
-    /// left, plus every later maneuver's time; the leg's time by distance when no maneuver has one.
-    pub fn time_left(&self, along: f64) -> f64 {
+    /// Seconds left from `along`, in maneuver `m`: the rest of `m` by the share of its length left,
+    /// plus every later maneuver's time; the leg's time by distance when no maneuver has one.
+    pub fn time_left(&self, m: usize, along: f64) -> f64 {
         let times: Vec<Option<f64>> = self.maneuvers.iter().map(|x| num(&x.v, "time_s")).collect();
         if times.iter().all(Option::is_none) {
             return if self.len() > 0.0 { self.time_s * (self.len() - along).max(0.0) / self.len() } else { 0.0 };
         }
-        let m = self.maneuver_at(along);
         let span = self.begin_m(m + 1) - self.begin_m(m);
         let share = if span > 0.0 { ((self.begin_m(m + 1) - along) / span).max(0.0).min(1.0) } else { 0.0 };
         times.iter().enumerate().skip(m).map(|(i, t)| t.unwrap_or(0.0) * if i == m { share } else { 1.0 }).sum()
