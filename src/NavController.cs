@@ -265,6 +265,7 @@ public sealed class NavController : IDisposable
         // Avoid holds what is sent to the engine, as read back from the same JSON.
         Avoid = [.. avoid.Select(a => NavAvoids.Of(Json.S(a)!)!.Value)];
         ResetSession();
+        started?.TrySetCanceled();                                              // a start still waiting is replaced, not left hanging
         started = tcs;
         // Marks a new run, so report answers still out for the previous run are dropped.
         runNo++;
@@ -656,6 +657,7 @@ public sealed class NavController : IDisposable
     private NavProgress? Raise(IReadOnlyList<NavEvent> events, bool stopsChanged)
     {
         NavProgress? fix = null;
+        TaskCompletionSource? routed = null;                                    // the start a route in this reply completes
         // Stop-changing calls start as notable, so the table is checked even when the reply
         // carries only progress.
         var notable = stopsChanged;
@@ -729,9 +731,9 @@ public sealed class NavController : IDisposable
                 case NavRouteEvent { Route: var r }:
                     Route = r;
                     RouteChanged?.Invoke(this, r);
-                    // Only the first route completes the start task. Later reroutes find it
-                    // already completed, and TrySetResult does nothing.
-                    started?.TrySetResult();
+                    // Only the first route completes the start task, once the whole reply is raised.
+                    // Later reroutes find it already completed, and TrySetResult does nothing.
+                    routed = started;
                     break;
                 case NavProgressEvent { Progress: var p }:
                     // With several progress events in one reply, the last one is returned.
@@ -811,6 +813,7 @@ public sealed class NavController : IDisposable
         }
 
         StatesAfter(fix, notable);
+        routed?.TrySetResult();
         return fix;
     }
 

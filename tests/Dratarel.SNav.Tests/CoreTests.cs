@@ -106,6 +106,27 @@ public class CoreTests
         Assert.Equal(5, tables.Count);
     }
 
+    sealed class Late : INavRouter
+    {
+        public readonly TaskCompletionSource<string> Answer = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public Task<string> FetchAsync(NeedRoute need, CancellationToken cancel = default) => Answer.Task;
+    }
+
+    [Fact]
+    public async Task AStartEndsOnceItsAnswerIsWhollyTakenAndCancelsTheOneStillWaiting()
+    {
+        var router = new Late();
+        using var nav = new NavController(router);
+        nav.StateChanged += (_, s) => Thread.Sleep(s == NavState.Guiding ? 100 : 0);
+        var first = nav.StartAsync(Routes.Start, Routes.TwoStops);
+        var second = nav.StartAsync(Routes.Start, new NavRouteChoices(1), Routes.TwoStops);
+        router.Answer.SetResult(Routes.WithAlternatives(Routes.TwoLegs(), Routes.Answer(50, [Routes.Start, Routes.A], [Routes.A, Routes.B])));
+        await second;
+        Assert.True(first.IsCanceled);
+        Assert.Equal(NavState.Guiding, nav.State);
+        Assert.Single(nav.Alternatives);
+    }
+
     [Fact]
     public void ParseFillsTheRouteOrSaysWhyNot()
     {

@@ -28,7 +28,7 @@ public sealed class RouterTests : IDisposable
     {
         using var nav = new NavController(router);
         await nav.StartAsync(From, To);
-        Assert.True(SpinWait.SpinUntil(() => nav.State == NavState.Guiding, 2000));   // the route completes the start, the state follows it
+        Assert.Equal(NavState.Guiding, nav.State);
         var leg = Assert.Single(nav.Route!.Legs);
         Assert.Equal([1, 15, 4], leg.Maneuvers.Select(m => m.Type));
         Assert.Equal("Turn left onto Avenue 7215.", leg.Maneuvers[1].Instruction);
