@@ -219,13 +219,16 @@ public sealed class NavController : IDisposable
             _ = StopsLeft;                                                      // the remembered stops may be out of date
             var states = StopStates();
             var stops = new List<NavStop>(states.Count);
-            foreach (var item in states)
+            lock (gate)
             {
-                // An id whose shape was never seen is left out, so AllStops can be shorter than
-                // StopStates.
-                if (known.TryGetValue(item.Id, out var stop))
+                foreach (var item in states)
                 {
-                    stops.Add(stop with { State = item.State });
+                    // An id whose shape was never seen is left out, so AllStops can be shorter than
+                    // StopStates.
+                    if (known.TryGetValue(item.Id, out var stop))
+                    {
+                        stops.Add(stop with { State = item.State });
+                    }
                 }
             }
 
@@ -246,7 +249,12 @@ public sealed class NavController : IDisposable
     public int? SequenceOf(string id)
     {
         // Linear search over every id seen this run, e.g. seen a, b, c gives b position 2.
-        var index = seen.IndexOf(id);
+        int index;
+        lock (gate)
+        {
+            index = seen.IndexOf(id);
+        }
+
         return index < 0 ? null : index + 1;
     }
 
@@ -272,8 +280,12 @@ public sealed class NavController : IDisposable
         Language = language;
         Units = units;
         // Sequences restart at 1 for each run.
-        known.Clear();
-        seen.Clear();
+        lock (gate)
+        {
+            known.Clear();
+            seen.Clear();
+        }
+
         lastStates = lastHeld = null;                                           // a fresh course: its first table is worth showing
         foreach (var stop in stops ?? [])
         {
@@ -644,14 +656,18 @@ public sealed class NavController : IDisposable
             return;
         }
 
-        if (!known.ContainsKey(s.Id))
+        // Under gate, because router answers raise routes on other threads than the fixes.
+        lock (gate)
         {
-            // Only a new id is appended, so a repeated stop keeps its first position.
-            seen.Add(s.Id);
-        }
+            if (!known.ContainsKey(s.Id))
+            {
+                // Only a new id is appended, so a repeated stop keeps its first position.
+                seen.Add(s.Id);
+            }
 
-        // State is stripped, so AllStops always applies the engine's current state.
-        known[s.Id] = s with { State = null };
+            // State is stripped, so AllStops always applies the engine's current state.
+            known[s.Id] = s with { State = null };
+        }
     }
 
     private NavProgress? Raise(IReadOnlyList<NavEvent> events, bool stopsChanged)

@@ -106,6 +106,26 @@ public class CoreTests
         Assert.Equal(5, tables.Count);
     }
 
+    [Fact]
+    public async Task StopsSetOnTwoThreadsAtOnceKeepTheirSequences()
+    {
+        using var nav = await Routes.Started(new NavRecordedRouter(Routes.TwoLegs()));
+        for (var round = 1; round <= 10; round++)
+        {
+            using var go = new Barrier(2);
+            await Task.WhenAll(new[] { "x", "y" }.Select(thread => Task.Run(() =>
+            {
+                go.SignalAndWait();
+                for (var k = 0; k < 20; k++)
+                {
+                    nav.SetStopsLeft(Enumerable.Range(0, 300).Select(i => Routes.Stop($"{thread}{round}-{k}-{i}", Routes.A)));
+                }
+            })));
+            nav.SetStopsLeft([Routes.Stop($"last{round}", Routes.A)]);
+            Assert.Equal(2 + round * (2 * 20 * 300 + 1), nav.SequenceOf($"last{round}"));
+        }
+    }
+
     sealed class Late : INavRouter
     {
         public readonly TaskCompletionSource<string> Answer = new(TaskCreationOptions.RunContinuationsAsynchronously);
