@@ -35,6 +35,8 @@ public sealed record NavStop(string Id, LngLat At) {
             j["approach_m"] = a;
         if (ArriveM is { } d)
             j["arrive_m"] = d;
+        if (State is { } st)
+            j["state"] = NavStopStates.Name(st);
         if (Approach is not null)
             j["approach"] = Approach.Raw.DeepClone();
         // An empty Extra is left out, so an empty object and no object both read back as null.

@@ -122,6 +122,7 @@ public class PartsTests
         var approach = Assert.IsType<NavApproachEvent>(events[2]).Approach;
         Assert.Equal(new long[] { 5, 6 }, approach.Stop.OrderIds);
         Assert.Equal(3, approach.Stop.StopNumber);
+        Assert.Equal(NavStopState.Approaching, NavStop.FromJson(approach.Stop.ToJson()).State);
         Assert.Equal(120, approach.DistanceM);
     }
 }
