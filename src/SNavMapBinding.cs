@@ -307,6 +307,8 @@ public sealed class SNavMapBinding : IDisposable
         pinsScript = null;
         drawnRoute = null;
         drawnLeg = -1;
+        // Reset so the first progress after a re-attach sets the zoom again.
+        close = null;
         // The detach script runs only when the attach script succeeded.
         if (LocationAvailable)
             await map.RunLocationAsync(SNavMapScripts.Detach());
