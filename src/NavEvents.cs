@@ -4,7 +4,7 @@ namespace Dratarel.SNav;
 
 public sealed record NavReturnToRouteEvent(NavReturnToRoute ReturnToRoute) : NavEvent;
 
-/// <summary>Other ways to drive the same leg, <see cref="ExtraNavOptions.Alternatives" />.</summary>
+/// <summary>Other ways to drive the same leg, <see cref="NavRouteChoices.Alternatives" />.</summary>
 public sealed record NavAlternativesEvent(IReadOnlyList<NavAlternative> Routes) : NavEvent;
 
 /// <summary>A match request, see <see cref="NavNeedMatch" />.</summary>
@@ -17,12 +17,12 @@ public sealed record NavProbeEvent(NavProbe Probe) : NavEvent;
 public sealed record NavReportEvent(NavReport Report) : NavEvent;
 
 /// <summary>
-/// Reads the events a <see cref="NavSession" /> reports as JSON:
+/// Reads the events the engine answers a <see cref="NavController" /> with, as JSON:
 /// <see cref="Read">read one event</see>
 /// </summary>
 public static class NavEvents
 {
-    /// <summary>The JSON <see cref="NavSession.DrainEvents">DrainEvents</see> gave.</summary>
+    /// <summary>The JSON one call into the engine gave.</summary>
     public static IReadOnlyList<NavEvent> Parse(string json)
     {
         ArgumentNullException.ThrowIfNull(json);

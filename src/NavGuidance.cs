@@ -145,7 +145,7 @@ public sealed record NavSign
 
 /// <summary>
 /// How far the reported position has drifted from the planned polyline — the host's
-/// "you are N from your route" read. Distinct from <see cref="NavState.OffRoute"/>, which is
+/// "you are N from your route" read. Distinct from <see cref="NavRerouteReason.OffRoute"/>, which is
 /// the ACTIVE detector's decision (gates + dwell); this is the same number it gates on,
 /// exposed for display and for tests. <see cref="BearingDeg"/> is the bearing of the closest
 /// point (great-circle initial, degrees clockwise from north).

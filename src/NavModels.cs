@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace Dratarel.SNav;
 
 /// <summary>
-/// A solved route: the whole thing as the route-lab POST /solve returns (CONTRACT.md).
+/// A solved route: the whole thing as the route-lab POST /solve returns.
 /// </summary>
 public sealed record NavRoute
 {

@@ -131,7 +131,7 @@ public sealed partial class SNavGuidance : IDisposable
     public double LaneStripM => nav.Miles ? 965.6064 : 1000;
 
     /// <summary>The lanes to show while approaching the instructed manoeuvre, one per road
-    /// lane left to right, each flagged <see cref="NavLane.Recommended"/> when it continues
+    /// lane left to right, each flagged <see cref="NavLane.Highlighted"/> when it continues
     /// onto the route; null unless a manoeuvre shows and it is within
     /// <see cref="LaneStripM"/> or its alert has been announced.</summary>
     public IReadOnlyList<NavLane>? Lanes

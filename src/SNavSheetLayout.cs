@@ -15,7 +15,7 @@ public sealed class SNavSheetLayout
     public bool Folded { get; private set; }
 
     /// <summary>
-    /// Fraction of the room used in <see cref="SNavSheetMode.Auto"/>, clamped to 0-1.
+    /// Fraction of the room used in <see cref="SNavSheetMode.Resizable"/>, clamped to 0-1.
     /// </summary>
     public double Fraction
     {
@@ -28,7 +28,7 @@ public sealed class SNavSheetLayout
     /// Sheet height for the given room and collapsed handle height: full room
     /// in <see cref="SNavSheetMode.Full"/>, <see cref="FixedHeight"/> in
     /// <see cref="SNavSheetMode.Fixed"/>, room × <see cref="Fraction"/> in
-    /// <see cref="SNavSheetMode.Auto"/>, always within
+    /// <see cref="SNavSheetMode.Resizable"/>, always within
     /// <c>[handle, room]</c>, and exactly the handle while folded.
     /// </summary>
     public double HeightFor(double room, double handle)
@@ -52,7 +52,7 @@ public sealed class SNavSheetLayout
     /// against a room of <paramref name="room"/>: shrinking far enough to
     /// touch the collapsed handle folds (while <see cref="Foldable"/>),
     /// otherwise the sheet unfolds and its height follows the drag, clamped to
-    /// the room. Only <see cref="SNavSheetMode.Auto"/> responds to drags. Returns
+    /// the room. Only <see cref="SNavSheetMode.Resizable"/> responds to drags. Returns
     /// whether the layout changed.
     /// </summary>
     public bool Drag(double deltaY, double room, double handle)

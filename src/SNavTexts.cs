@@ -68,7 +68,7 @@ public sealed class SNavTexts
     public string Mute => T("Mute");
     public string Unmute => T("Unmute");
     public string Exit => T("Exit");
-    /// <summary>Step back, <see cref="NavSession.GoBack" />.</summary>
+    /// <summary>Step back.</summary>
     public string GoBack => T("GoBack");
     public string Complete => T("Complete");
     public string SkipStop => T("SkipStop");
