@@ -882,13 +882,13 @@ public sealed class NavController : IDisposable
         try
         {
             // Only free-drive routers can match; for any other the request fails.
-            if (Router is not INavFreeDriveRouter custom)
+            if (Router is not INavFreeDriveRouter matcher)
             {
                 // Thrown into this method's own catch, so it reaches the engine as a failed match.
                 throw new NavRouteException("sNav: the router has no free drive");
             }
 
-            body = await custom.MatchAsync(need, disposing.Token);
+            body = await matcher.MatchAsync(need, disposing.Token);
         }
         catch (OperationCanceledException) when (disposed)
         {

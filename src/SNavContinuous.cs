@@ -217,7 +217,7 @@ public sealed class SNavContinuous : IDisposable
         {
             Approach = null;
         }
-        if (Left is not null && (!by.TryGetValue(Left.Stop.Id, out var state2) || state2 != NavStopState.Awaiting))
+        if (Left is not null && (!by.TryGetValue(Left.Stop.Id, out var leftState) || leftState != NavStopState.Awaiting))
         {
             Left = null;
         }

@@ -79,10 +79,10 @@ public sealed class SNavOfflineCorridor : IDisposable {
         // While a cut-down corridor is still being estimated or downloaded, movement never
         // restarts it.
         if (truncated && State.Status is SNavCorridorStatus.Estimating or SNavCorridorStatus.Downloading) return;
-        int sixty = asked.Count / 2;
+        int half = asked.Count / 2;
         // A replan happens only once the position is in the back half of the boxes and no longer
         // in the front half. With 10 boxes, that means inside boxes 5–9 but outside 0–4.
-        if (asked.Skip(sixty).Any(b => b.Contains(at)) && !asked.Take(sixty).Any(b => b.Contains(at))) Plan(ahead(), true);
+        if (asked.Skip(half).Any(b => b.Contains(at)) && !asked.Take(half).Any(b => b.Contains(at))) Plan(ahead(), true);
     }
     private void OnConnection(object? sender, bool online) => Track(ConnectionAsync(online));
     internal Task Connection(bool online) { Track(ConnectionAsync(online)); return Pending; }
@@ -112,7 +112,7 @@ public sealed class SNavOfflineCorridor : IDisposable {
         truncated = all.Count > MaxBoxes; asked = used; cancel?.Cancel(); cancel = new(); Track(BuildAsync(used, cancel.Token));
     }
     private static IEnumerable<LngLat> Within(IReadOnlyList<LngLat> shape, IReadOnlyList<SNavBox> boxes) { foreach (var p in shape) { if (!boxes.Any(b => b.Contains(p))) yield break; yield return p; } }
-    private void Track(Task t) { var before = Pending; Pending = Task.WhenAll(before, t); }
+    private void Track(Task t) { Pending = Task.WhenAll(Pending, t); }
     private void Set(SNavCorridorState s) { State = s; Changed?.Invoke(this, s); }
     private async Task BuildAsync(IReadOnlyList<SNavBox> boxes, CancellationToken token) {
         string id = Prefix + run + "-" + (++seq).ToString(System.Globalization.CultureInfo.InvariantCulture);
