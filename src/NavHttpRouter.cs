@@ -93,7 +93,7 @@ public abstract class NavHttpRouter : INavRouter, INavFreeDriveRouter, INavProbe
         // device stands
         if (answer.Length == 0) return null;
 
-        string? verdict = Json.S(Json.ObjectAt(Json.Parse(answer).AsObject(), "api_validation")!["verdict"]);
+        string? verdict = Json.S(Json.ObjectAt(Json.Parse(answer).AsObject(), "api_validation")["verdict"]);
         // "invalid" gives true (a flag) and "valid" gives false. Any other verdict, or none, gives
         // null.
         return verdict == "invalid" ? true : (verdict == "valid" ? false : null);
@@ -201,7 +201,7 @@ public abstract class NavHttpRouter : INavRouter, INavFreeDriveRouter, INavProbe
     }
 
     internal static Uri Resolve(Uri b, string relative) => new(
-        (b.AbsoluteUri.EndsWith('/') ? b : new Uri(b.AbsoluteUri + "/")),
+        b.AbsoluteUri.EndsWith('/') ? b : new Uri(b.AbsoluteUri + "/"),
         relative);
 }
 

@@ -46,11 +46,11 @@ public sealed record NavRoute
         // The native parser reports a rejected answer as an "error" member rather than throwing;
         // the check below turns that into a NavRouteException.
         var doc = JsonNode.Parse(Native.SnavNative.RouteParse(answer))!;
-        var err = doc?["error"];
+        var err = doc["error"];
         // If "error" is not a plain string, its raw JSON becomes the message, so an error is never
         // reported with an empty message.
         if (err != null) throw new NavRouteException(Json.S(err) ?? err.ToJsonString());
-        return FromJson(doc!);
+        return FromJson(doc);
     }
 }
 

@@ -28,7 +28,7 @@ public sealed record NavStop(string Id, LngLat At) {
             ["id"] = Id,
             ["at"] = At.ToJson(),
             ["order_ids"] = new JsonArray(OrderIds.Select(o => JsonValue.Create(o)).ToArray()),
-            ["stop_number"] = StopNumber is { } v ? v : null,
+            ["stop_number"] = StopNumber,
             ["is_end"] = IsEnd,
         };
         if (ApproachM is { } a)

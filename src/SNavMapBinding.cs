@@ -427,7 +427,7 @@ public sealed class SNavMapBinding : IDisposable
         }
         string script = SNavMapScripts.StopPins(
             StopsLayer,
-            StopPins(nav.AllStops, nav.Target?.Id, s => (long?)nav.SequenceOf(s.Id)));
+            StopPins(nav.AllStops, nav.Target?.Id, s => nav.SequenceOf(s.Id)));
         // An identical script is skipped only if its last run succeeded. A failed run is retried
         // on the next call.
         if (script == pinsScript && pinsDrawn)
@@ -493,7 +493,7 @@ public sealed class SNavMapBinding : IDisposable
         drawnRoute = route;
         drawnLeg = leg;
         // Any arrow so far was measured on the old line.
-        arrowFor = null; // any arrow's ends are of the old line
+        arrowFor = null;
 
         JsonObject legJson = Collection([Line(route.Legs[leg].Shape)]);
         JsonObject laterJson = Collection(
@@ -573,7 +573,7 @@ public sealed class SNavMapBinding : IDisposable
             == "2" && Pins && pinsScript != null)
         {
             // The push re-attached the location layer: put the number pins back too.
-            pinsDrawn = await map.RunLocationAsync(pinsScript) == true;
+            pinsDrawn = await map.RunLocationAsync(pinsScript);
         }
 
         NavRoute? route = nav.Route;
