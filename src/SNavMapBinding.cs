@@ -64,7 +64,7 @@ public sealed class SNavMapBinding : IDisposable
     /// <summary>Whether a position push reaches the map: always outside calm, every other push while calm.</summary>
     public static bool PushesPlace(bool calm, int calmBefore) => !calm || calmBefore % 2 == 0;
 
-    System.Threading.Tasks.Task CapMapFrameRateAsync(int? fps) => map.SetMaxFpsAsync(fps);
+    Task CapMapFrameRateAsync(int? fps) => map.SetMaxFpsAsync(fps);
     async void OnCalm(object? sender, bool calm) => await Guard(() => CapMapFrameRateAsync(calm ? CalmFps : null));
 
     readonly HashSet<string> chips = new(StringComparer.Ordinal);
@@ -92,7 +92,7 @@ public sealed class SNavMapBinding : IDisposable
         init => bottomInset = value;
     }
 
-    public async System.Threading.Tasks.Task SetBottomInsetAsync(double inset)
+    public async Task SetBottomInsetAsync(double inset)
     {
         // Non-finite or negative insets become 0. Changes under 1 px are ignored, so going from 80
         // to 80.4 sends no script.
@@ -114,7 +114,7 @@ public sealed class SNavMapBinding : IDisposable
 
     string AttachScript => SNavMapScripts.Attach(CruiseZoom, Pitch, BottomInset);
 
-    public async System.Threading.Tasks.Task AttachAsync()
+    public async Task AttachAsync()
     {
         if (attached)
             return;
@@ -161,7 +161,7 @@ public sealed class SNavMapBinding : IDisposable
             await Guard(ClearRouteAsync);
     }
 
-    internal System.Threading.Tasks.Task AlternativesAsync(IReadOnlyList<NavAlternative> routes)
+    internal Task AlternativesAsync(IReadOnlyList<NavAlternative> routes)
     {
         // An empty list removes the layer and every chip.
         if (routes.Count == 0)
@@ -172,7 +172,7 @@ public sealed class SNavMapBinding : IDisposable
             foreach (string id in chips)
                 map.RemoveMarker(id);
             chips.Clear();
-            return System.Threading.Tasks.Task.CompletedTask;
+            return Task.CompletedTask;
         }
         JsonObject lines = AlternativeLines(routes);
         // The layer is created once, then its data is replaced in place.
@@ -197,7 +197,7 @@ public sealed class SNavMapBinding : IDisposable
             if (map.SetMarker(m, OnChipTapped))
                 chips.Add(m.Id);
         }
-        return System.Threading.Tasks.Task.CompletedTask;
+        return Task.CompletedTask;
     }
 
     void OnChipTapped(string id)
@@ -271,7 +271,7 @@ public sealed class SNavMapBinding : IDisposable
         return shape[shape.Count - 1];
     }
 
-    internal async System.Threading.Tasks.Task ClearRouteAsync()
+    internal async Task ClearRouteAsync()
     {
         foreach (string id in Layers)
             map.RemoveLayer(id);
@@ -288,7 +288,7 @@ public sealed class SNavMapBinding : IDisposable
             await map.RunLocationAsync(SNavMapScripts.LineArrow(LegLayer));
     }
 
-    public async System.Threading.Tasks.Task DetachAsync()
+    public async Task DetachAsync()
     {
         if (!attached)
             return;
@@ -418,7 +418,7 @@ public sealed class SNavMapBinding : IDisposable
 
     static string Html(string s) => WebUtility.HtmlEncode(s);
 
-    internal async System.Threading.Tasks.Task PinsAsync()
+    internal async Task PinsAsync()
     {
         // Pins follow a drawn route; before the first redraw there is nothing to place them on.
         if (!Pins || drawnRoute == null)
@@ -443,7 +443,7 @@ public sealed class SNavMapBinding : IDisposable
     /// catch it. Everything but out-of-memory is dropped here, and state is rebuilt when the next
     /// event arrives.
     /// </summary>
-    static async System.Threading.Tasks.Task Guard(System.Func<System.Threading.Tasks.Task> f)
+    static async Task Guard(Func<Task> f)
     {
         try { await f(); }
         catch (Exception e) when (e is not OutOfMemoryException) { /* redrawn on the next event */ }
@@ -473,7 +473,7 @@ public sealed class SNavMapBinding : IDisposable
     int CurrentLeg => nav.Progress?.Leg ?? 0;
 
     /// <summary>The three map-wide layers — ahead-of-now leg casing and fill, later legs, stop points — one feature collection each, updated in place on progress.</summary>
-    internal async System.Threading.Tasks.Task RedrawAsync()
+    internal async Task RedrawAsync()
     {
         NavRoute? route = nav.Route;
         if (route == null || route.Legs.Count == 0)
@@ -549,7 +549,7 @@ public sealed class SNavMapBinding : IDisposable
         }
     }
 
-    internal async System.Threading.Tasks.Task ProgressAsync(NavProgress p)
+    internal async Task ProgressAsync(NavProgress p)
     {
         // A leg change redraws first, so the push and arrow apply to the new leg line.
         if (p.Leg != drawnLeg && nav.Route != null)
