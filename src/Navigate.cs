@@ -34,12 +34,12 @@ public sealed record NavFasterRoute(double SavesS, bool Taken, double TimeS, dou
 public sealed record NeedRoute
 {
     public ulong Id { get; init; }
+    public string Purpose { get; init; } = "start";
+    public string? Reason { get; init; }
     /// <summary>
     /// Route bodies default to empty objects, so a record built without them still serialises to {}
     /// rather than null.
     /// </summary>
-    public string Purpose { get; init; } = "start";
-    public string? Reason { get; init; }
     public JsonObject Request { get; init; } = new();
     public JsonObject DratarelBody { get; init; } = new();
     public JsonObject OpenBody { get; init; } = new();
